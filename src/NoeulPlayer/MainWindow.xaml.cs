@@ -75,8 +75,9 @@ public partial class MainWindow : Window
 
     private void ShowTime()
     {
-        if (!_dragging) Seek.Value = _engine.Time;
-        TimeText.Text = $"{Clock(_engine.Time)} / {Clock(_engine.Length)}";
+        var time = _engine.Time;
+        if (!_dragging) Seek.Value = time;
+        TimeText.Text = $"{Clock(time)} / {Clock(_engine.Length)}";
     }
 
     private static string Clock(long ms) => TimeSpan.FromMilliseconds(ms).ToString(@"h\:mm\:ss");
