@@ -258,7 +258,7 @@ public sealed class VlcFrameSink
         {
             if (_back == 0) return;
             var n = (long)_pitch * _height;
-            System.Buffer.MemoryCopy((void*)_back, (void*)_front, n, n);
+            Buffer.MemoryCopy((void*)_back, (void*)_front, n, n);
         }
         _queued = true;
         _ui.BeginInvoke(DispatcherPriority.Render, () => Present());
@@ -275,7 +275,7 @@ public sealed class VlcFrameSink
                 _bitmap = new WriteableBitmap(_width, _height, 96, 96, PixelFormats.Bgr32, null);
                 _onNewBitmap(_bitmap);
             }
-            _bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, _width, _height), _front, _pitch * _height, _pitch);
+            _bitmap.WritePixels(new Int32Rect(0, 0, _width, _height), _front, _pitch * _height, _pitch);
         }
     }
 
